@@ -1,0 +1,8 @@
+using System.Windows;
+using MCLauncher.Core;
+
+namespace MCLauncher;
+
+public partial class App : Application
+{
+}
