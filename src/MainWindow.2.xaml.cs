@@ -314,8 +314,6 @@ public partial class MainWindow
         translation.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(fromY, 0, time) { EasingFunction = ease });
     }
 
-    private int _dlLoadingDepth;
-
     private void ShowDlLoading(string message, string? tip = null)
     {
         // The overlay is reference counted: a search and a detail load can overlap, and the
@@ -525,11 +523,6 @@ public partial class MainWindow
             _suppressSearchOptions = false;
         }
     }
-
-    private string? _communitySearched;
-    private const int PageSize = 20;
-    private int _page;
-    private int _totalHits;
 
     private async Task DoCommunitySearchAsync()
     {

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         ["version-profiles.json", "mc-folders.json", "offline-players.json", "launcher-settings.json"];
 
     // 按点或连字符切分，非数字部分记为 -1
-    internal static int[] fq(string s) =>
+    internal static int[] ParseVersionParts(string s) =>
         s.Split('.', '-').Select(p => int.TryParse(p, out var n) ? n : -1).ToArray();
 
     /// <summary>
