@@ -197,7 +197,7 @@ public static class ModrinthApi
         catch { return null; }
     }
 
-    public static async Task DownloadFileAsync(string url, string target, Action<double>? onProgress)
+    public static async Task DownloadFileAsync(string url, string target, Action<double>? onProgress = null)
     {
         var primary = MirrorPreferred ? RewriteCdnToMirror(url) : url;
         try
