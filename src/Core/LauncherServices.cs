@@ -81,7 +81,7 @@ public static class VersionManifest
         {
             if (!DownloadSources.AllowFallback(source)) throw;
         }
-        return await FetchLatestFromAsync(OfficialManifestUrl, ct);
+        return await FetchLatestFromAsync(primary == OfficialManifestUrl ? MirrorManifestUrl : OfficialManifestUrl, ct);
     }
 
     private static async Task<ManifestLatest> FetchLatestFromAsync(string manifestUrl, CancellationToken ct)
