@@ -496,13 +496,14 @@ namespace MCLauncher
         private void OnOpenModsDir(object sender, RoutedEventArgs e) => OpenProfileFolder(TxtProfileModsDir.Text, "mods", "Mod 文件夹");
         private void OnOpenScreenshotsDir(object sender, RoutedEventArgs e) => OpenProfileFolder(TxtProfileScreenshotsDir.Text, "screenshots", "截图文件夹");
 
-        private void OnExportLaunchScript(object sender, RoutedEventArgs e)
+        /// <summary>导出脚本与启动共用：按界面与设置组装启动选项；检查不通过时记日志并返回 null。</summary>
+        private LaunchOptions? BuildLaunchOptions()
         {
-            if (_selected == null) return;
+            if (_selected == null) return null;
             var java = CmbJava.SelectedItem as JavaInfo;
-            if (java == null) { AppendLog("[错误] 请先选择 Java。"); return; }
+            if (java == null) { AppendLog("[错误] 请先选择 Java。"); return null; }
             if (!int.TryParse(TxtMemory.Text.Trim(), out var memory) || memory < 256)
-            { AppendLog("[错误] 最大内存需要是 ≥256 的整数。"); return; }
+            { AppendLog("[错误] 最大内存需要是 ≥256 的整数。"); return null; }
 
             var options = new LaunchOptions
             {
@@ -527,6 +528,13 @@ namespace MCLauncher
             // Per-version profile settings are applied after the global defaults so they can
             // override them.
             ApplyProfileLaunchSettings(options);
+            return options;
+        }
+
+        private void OnExportLaunchScript(object sender, RoutedEventArgs e)
+        {
+            var options = BuildLaunchOptions();
+            if (options == null || _selected == null) return;
 
             var dialog = new SaveFileDialog
             {

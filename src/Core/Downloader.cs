@@ -72,7 +72,7 @@ public class Downloader
             File.Move(temp, item.TargetPath, overwrite: true);
             return true;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) // 超时也算失败
         {
             OnLog?.Invoke($"[警告] {Path.GetFileName(item.TargetPath)}：{ex.Message}");
             try { File.Delete(temp); } catch { }
