@@ -126,12 +126,11 @@ public partial class MainWindow
 
     private async Task FetchOfflineSkinAsync(string name, int size)
     {
-        // 输入名字时每个字都会触发，新的查询取消上一个
+        // 新的查询取消上一个
         _skinLookupCts?.Cancel();
         var cts = _skinLookupCts = new CancellationTokenSource();
         try
         {
-            await Task.Delay(500, cts.Token);
             var png = await SkinLookup.FetchAsync(name, cts.Token);
             if (png == null || KeepOfflineSkin(name, png, size) == null) return;
             _avatarKey = null;

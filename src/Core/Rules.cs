@@ -44,7 +44,7 @@ public static class Rules
                     // The version field is treated as a regular expression against the OS version
                     // string; an invalid pattern makes the rule not match.
                     if (!System.Text.RegularExpressions.Regex.IsMatch(
-                            System.Environment.OSVersion.VersionString, ver)) return false;
+                            System.Environment.OSVersion.Version.ToString(), ver)) return false;
                 }
                 catch
                 {
