@@ -30,7 +30,7 @@ public class VersionInstaller
 
         // 1. 解析该版本的 JSON
         OnLog?.Invoke("获取版本信息…");
-        var versionJson = await VersionManifest.FetchVersionJsonAsync(remote.Url, ct);
+        var versionJson = await VersionManifest.FetchVersionJsonAsync(DownloadSources.Primary(remote.Url, _source), ct);
         await File.WriteAllTextAsync(jsonPath, versionJson.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), ct);
 
         // 2. 收集要下载的文件
