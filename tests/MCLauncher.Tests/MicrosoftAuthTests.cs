@@ -4,6 +4,7 @@ using Xunit;
 namespace MCLauncher.Tests;
 
 /// <summary>Microsoft sign-in through the stand-in (account "Steve" in stubs/StandIn/data/microsoft/accounts.json).</summary>
+[Collection("data")]
 public class MicrosoftAuthTests
 {
     [Fact]
