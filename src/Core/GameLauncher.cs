@@ -90,7 +90,8 @@ public class GameLauncher
             OnLog?.Invoke(line.TrimEnd('\r'));
     }
 
-    private static ProcessStartInfo CreateStartInfo(string fileName, string workingDir) => new(fileName)
+    /// <summary>无窗口、重定向输出的进程启动信息（加载器安装器也用它）。</summary>
+    internal static ProcessStartInfo CreateStartInfo(string fileName, string workingDir) => new(fileName)
     {
         WorkingDirectory = workingDir,
         UseShellExecute = false,

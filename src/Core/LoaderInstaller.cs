@@ -93,14 +93,7 @@ public static class LoaderInstaller
         if (!File.Exists(profiles)) await File.WriteAllTextAsync(profiles, "{\"profiles\":{}}", ct);
 
         log($"[安装] 运行 {loader} 安装器（{java}）…");
-        var psi = new ProcessStartInfo(java.Path)
-        {
-            WorkingDirectory = minecraftDir,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
+        var psi = GameLauncher.CreateStartInfo(java.Path, minecraftDir);
         foreach (var a in new[] { "-jar", installerItem.TargetPath, "--installClient", minecraftDir })
             psi.ArgumentList.Add(a);
         using var process = new Process { StartInfo = psi };
