@@ -105,8 +105,7 @@ public static class LaunchArguments
     }
 
     /// <summary>
-    /// Width and height are always appended because the list above never contains them, so the
-    /// checks on them always pass.
+    /// Width and height are appended unless the version's own game arguments already gave them.
     /// </summary>
     public static List<string> BuildGameArgs(MinecraftVersion version, LaunchOptions opt, string gameDir)
     {
@@ -123,6 +122,19 @@ public static class LaunchArguments
             "--userProperties", "{}",
             "--versionType", "release",
         };
+
+        // 版本 JSON 中的游戏参数（旧版本为 minecraftArguments）；上面已有的 --key 连同其值跳过
+        var versionArgs = version.Json["arguments"]?["game"] is JsonArray
+            ? CollectArguments(version.Json, "game", opt)
+            : (version.Json["minecraftArguments"]?.GetValue<string>() ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
+        var fixedKeys = args.Where(a => a.StartsWith("--")).ToHashSet();
+        for (int i = 0; i < versionArgs.Count; i++)
+        {
+            if (!fixedKeys.Contains(versionArgs[i]))
+                args.Add(Substitute(versionArgs[i], version, opt, gameDir, gameDir));
+            else if (i + 1 < versionArgs.Count && !versionArgs[i + 1].StartsWith("--"))
+                i++;
+        }
 
         // 窗口分辨率
         string gw = string.IsNullOrWhiteSpace(opt.GameWidth) ? "854" : opt.GameWidth;
@@ -275,8 +287,8 @@ public static class LaunchArguments
                     // Non-string scalar values would throw here; the version JSON is expected to
                     // hold strings.
                     var s = v.GetValue<string>();
-                    // 含 ${classpath} / ${classpath_separator} 的条目直接跳过，classpath 已由 -cp 提供。
-                    if (s.Contains("${classpath}") || s.Contains("${classpath_separator}"))
+                    // 含 ${classpath} 的条目直接跳过，classpath 已由 -cp 提供（${classpath_separator} 由 Substitute 替换）。
+                    if (s.Contains("${classpath}"))
                         break;
                     result.Add(s);
                     break;

@@ -29,6 +29,9 @@ public static class Rules
 
     private static bool Matches(JsonObject rule)
     {
+        // 启动器不开启任何 feature（演示模式、自定义分辨率、快速游戏等），带 features 的规则不匹配
+        if (rule["features"] is JsonObject) return false;
+
         // os 条件
         if (rule["os"] is JsonObject os)
         {

@@ -101,6 +101,40 @@ public class LaunchArgumentsTests
     }
 
     [Fact]
+    public async Task ForgeFromTheStandInGetsItsGameArgsAndModulePath()
+    {
+        using var mc = await LoaderInstallerTests.WithVanillaAsync();
+        LoaderInstallerTests.LinkJava21(mc);
+        var id = await LoaderInstaller.InstallAsync("Forge", "1.21.1", "52.0.16", mc.Path, _ => { }, default, 4, 0, 0);
+        var version = VersionRepository.Scan(mc.Path).Single(v => v.Id == id);
+        var opt = new LaunchOptions { MinecraftDir = mc.Path, PlayerName = "Steve" };
+
+        var game = LaunchArguments.BuildGameArgs(version, opt, "game");
+        var jvm = LaunchArguments.BuildJvmArgs(version, opt, "game", "natives");
+
+        Assert.Equal("forgeclient", game[game.IndexOf("--launchTarget") + 1]);
+        Assert.Equal("52.0.16", game[game.IndexOf("--fml.forgeVersion") + 1]);
+        foreach (var key in new[] { "--launchTarget", "--fml.forgeVersion", "--username", "--width" })
+            Assert.Single(game, key);
+        Assert.DoesNotContain("--demo", game);
+        var lib = Path.Combine(mc.Path, "libraries");
+        Assert.Equal($"{lib}/cpw/mods/bootstraplauncher/2.0.2/bootstraplauncher-2.0.2.jar;{lib}/cpw/mods/securejarhandler/3.0.8/securejarhandler-3.0.8.jar",
+            jvm[jvm.IndexOf("-p") + 1]);
+    }
+
+    [Fact]
+    public void LegacyMinecraftArgumentsKeepTheirTweakClass()
+    {
+        var args = LaunchArguments.BuildGameArgs(Version("""
+            { "minecraftArguments": "--username ${auth_player_name} --version ${version_name} --tweakClass net.minecraftforge.fml.common.launcher.FMLTweaker --versionType Forge" }
+            """), new LaunchOptions { PlayerName = "Notch" }, "game");
+
+        Assert.Equal("net.minecraftforge.fml.common.launcher.FMLTweaker", args[args.IndexOf("--tweakClass") + 1]);
+        Assert.Single(args, "--username");
+        Assert.Equal("release", args[args.IndexOf("--versionType") + 1]);
+    }
+
+    [Fact]
     public void SignedInValuesReplaceTheDefaults()
     {
         var opt = new LaunchOptions { Uuid = "u1", AccessToken = "t1", UserType = "msa", GameWidth = "1280", GameHeight = "720" };

@@ -11,12 +11,22 @@ public class LoaderInstallerTests
         (await LoaderInstaller.FetchBuildsAsync(loader, mc)).Select(b => (b.Name + " " + b.Version + " " + b.Note).Trim()).ToArray();
 
     /// <summary>A temporary .minecraft with vanilla 1.21.1 installed from the stand-in.</summary>
-    private static async Task<TempDir> WithVanillaAsync()
+    internal static async Task<TempDir> WithVanillaAsync()
     {
         var mc = new TempDir();
         var remote = (await VersionManifest.FetchAsync()).Single(v => v.Id == "1.21.1");
         await new VersionInstaller(source: 2).InstallAsync(mc.Path, remote);
         return mc;
+    }
+
+    /// <summary>The machine's java, found by JavaFinder as a runtime of the Java 21 that 1.21.1 asks for.</summary>
+    internal static void LinkJava21(TempDir mc)
+    {
+        var bin = mc.Combine("runtime", "java-runtime-delta", "bin");
+        Directory.CreateDirectory(bin);
+        var java = Environment.GetEnvironmentVariable("PATH")!.Split(':').Select(d => Path.Combine(d, "java")).First(File.Exists);
+        File.CreateSymbolicLink(Path.Combine(bin, "java.exe"), java);
+        File.WriteAllText(mc.Combine("runtime", "java-runtime-delta", "release"), "JAVA_VERSION=\"21.0.4\"\n");
     }
 
     [Fact]
@@ -48,12 +58,7 @@ public class LoaderInstallerTests
     public async Task ForgeRunsItsInstaller()
     {
         using var mc = await WithVanillaAsync();
-        // The machine's java, found by JavaFinder as a runtime of the Java 21 that 1.21.1 asks for.
-        var bin = mc.Combine("runtime", "java-runtime-delta", "bin");
-        Directory.CreateDirectory(bin);
-        var java = Environment.GetEnvironmentVariable("PATH")!.Split(':').Select(d => Path.Combine(d, "java")).First(File.Exists);
-        File.CreateSymbolicLink(Path.Combine(bin, "java.exe"), java);
-        File.WriteAllText(mc.Combine("runtime", "java-runtime-delta", "release"), "JAVA_VERSION=\"21.0.4\"\n");
+        LinkJava21(mc);
         var log = new ConcurrentQueue<string>();
 
         var id = await LoaderInstaller.InstallAsync("Forge", "1.21.1", "52.0.17", mc.Path, log.Enqueue, default, 4, 0, 0);
