@@ -399,10 +399,14 @@ public partial class MainWindow : Window
                 AppendLog("[提示] PAPI 前置需要进游戏后用 /papi 或插件管理安装，这里已跳过。");
             }
 
+            // 按游戏版本查找，文件放进 finalId 启动时读取的 mods 文件夹；新版本还没有版本设置，按全局版本隔离
+            var modsDir = _settings.IsolateAllVersions
+                ? Path.Combine(TxtMcDir.Text.Trim(), "versions", finalId, "mods")
+                : Path.Combine(TxtMcDir.Text.Trim(), "mods");
             if (ChkDlWithOptiFine.IsChecked == true)
             {
                 DlBtnInstall.Content = "安装 OptiFine";
-                var finished = await InstallOptiFineAsync(remote.Id);
+                var finished = await InstallOptiFineAsync(remote.Id, modsDir);
                 // OptiFine may yield its own version id; a null result keeps the previous finalId.
                 if (finished != null) finalId = finished;
             }
@@ -413,7 +417,7 @@ public partial class MainWindow : Window
                 DlBtnInstall.Content = "安装 Fabric API";
                 // Its own catch logs failures, so a Fabric API problem never fails the whole
                 // install.
-                await InstallFabricApiAsync(remote.Id);
+                await InstallFabricApiAsync(remote.Id, modsDir);
             }
 
             DlStatus.Text = $"{finalId} 安装完成";
@@ -438,8 +442,8 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>从 Modrinth 获取适用于该游戏版本的 Fabric API，放入该版本的 mods 文件夹。</summary>
-    private async Task InstallFabricApiAsync(string mcVersionId)
+    /// <summary>从 Modrinth 获取适用于该游戏版本的 Fabric API，放入 modsDir。</summary>
+    private async Task InstallFabricApiAsync(string mcVersionId, string modsDir)
     {
         try
         {
@@ -450,9 +454,6 @@ public partial class MainWindow : Window
                 AppendLog($"[警告] Fabric API 没有适用于 {mcVersionId} 的文件，已跳过。");
                 return;
             }
-            // Always uses the version-isolated mods folder under versions/<id>, unlike
-            // GetResourceInstallDir.
-            var modsDir = Path.Combine(TxtMcDir.Text.Trim(), "versions", mcVersionId, "mods");
             Directory.CreateDirectory(modsDir);
             DlBtnInstall.Content = "下载 Fabric API";
             AppendLog($"[下载] Fabric API {version.VersionNumber}");

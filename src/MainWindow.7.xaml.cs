@@ -277,8 +277,8 @@ public partial class MainWindow
 
     // ============================ OptiFine ============================
 
-    /// <summary>OptiFine 当作模组：取该版本最新构建放进 versions/&lt;id&gt;/mods；不产生新版本，返回 null。</summary>
-    private async Task<string?> InstallOptiFineAsync(string mcVersionId)
+    /// <summary>OptiFine 当作模组：取该游戏版本最新构建放进 modsDir；不产生新版本，返回 null。</summary>
+    private async Task<string?> InstallOptiFineAsync(string mcVersionId, string modsDir)
     {
         try
         {
@@ -291,7 +291,6 @@ public partial class MainWindow
                 return null;
             }
             string type = (string)build["type"]!, patch = (string)build["patch"]!, fileName = (string)build["filename"]!;
-            var modsDir = Path.Combine(TxtMcDir.Text.Trim(), "versions", mcVersionId, "mods");
             Directory.CreateDirectory(modsDir);
             AppendLog($"[下载] OptiFine {type} {patch}");
             var bytes = await VersionManifest.Http.GetByteArrayAsync($"{api}/{type}/{patch}");

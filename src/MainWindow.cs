@@ -80,9 +80,9 @@ public partial class MainWindow
         if (_settings.LauncherWidth > 0 && _settings.LauncherHeight > 0)
         {
             // The saved launcher size is used only when both sides are positive. It is kept
-            // between the window minimum and the work area.
-            Width = Math.Clamp(_settings.LauncherWidth, MinWidth, SystemParameters.WorkArea.Width);
-            Height = Math.Clamp(_settings.LauncherHeight, MinHeight, SystemParameters.WorkArea.Height);
+            // between the window minimum and the work area; a work area below the minimum gives the minimum.
+            Width = Math.Clamp(_settings.LauncherWidth, MinWidth, Math.Max(MinWidth, SystemParameters.WorkArea.Width));
+            Height = Math.Clamp(_settings.LauncherHeight, MinHeight, Math.Max(MinHeight, SystemParameters.WorkArea.Height));
         }
         _uiReady = true;
         ApplyBackdrop();
@@ -401,7 +401,9 @@ public partial class MainWindow
             if (n == 0) { AppendLog("[错误] 该文件夹里没有可导入的设置文件。"); return; }
             // 重新读回并刷新整个界面。
             _settings = AppSettingsStore.Load();
+            VersionProfileStore.Load(reload: true);
             ApplyPersonalizeSettings();
+            ModrinthApi.SetSource(_settings.CommunitySource);
             _offlineNames = OfflineAccountStore.Load();
             // An empty imported name list is given "Steve" so there is always a name to pick.
             if (_offlineNames.Count == 0) _offlineNames.Add("Steve");

@@ -194,9 +194,10 @@ public static class VersionProfileStore
 
     private static string FilePath => AppPaths.DataFile("version-profiles.json");
 
-    public static void Load()
+    /// <summary>reload: 导入设置后重新读取文件。</summary>
+    public static void Load(bool reload = false)
     {
-        if (_loaded) return;
+        if (_loaded && !reload) return;
         // This is set before reading, so a missing or corrupt file is not read again. The empty
         // cache then stands for the rest of the run.
         _loaded = true;

@@ -86,6 +86,11 @@ public class StoreTests
             VersionProfileStore.Prune(["A-TEST"]);
             Assert.Equal(["a-test"], SavedIds());
             Assert.Equal(("b-test", ""), (VersionProfileStore.Get("b-test").Id, VersionProfileStore.Get("b-test").DisplayName));
+
+            // An import copies the file over; the store reads it again.
+            File.WriteAllText(path, """[{ "Id": "c-test", "DisplayName": "丙" }]""");
+            VersionProfileStore.Load(reload: true);
+            Assert.Equal("丙", VersionProfileStore.Get("c-test").DisplayName);
         }
         finally
         {
