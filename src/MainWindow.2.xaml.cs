@@ -69,8 +69,8 @@ public partial class MainWindow
         var mc = _currentFolder?.Path ?? TxtMcDir.Text.Trim();
         TxtMcDir.Text = mc;
         _versions = VersionRepository.Scan(mc);
-        // 版本隔离设置跟随版本目录走：清理已不存在版本的残留设置
-        VersionProfileStore.Prune(_versions.Select(v => v.Id));
+        // 版本隔离设置跟随版本目录走：清理已不存在版本的残留设置（各游戏文件夹的版本都算在内）
+        VersionProfileStore.Prune(_folders.Select(f => f.Path).Append(mc).SelectMany(VersionRepository.Scan).Select(v => v.Id));
         _versionItems = _versions.Select(v => new VersionItem
         {
             Version = v,
@@ -432,7 +432,7 @@ public partial class MainWindow
         }
     }
 
-    private async void OnDlCommunitySearch(object sender, RoutedEventArgs e) => await DoCommunitySearchAsync();
+    private void OnDlCommunitySearch(object sender, RoutedEventArgs e) => DoCommunitySearch();
 
     /// 从关键词栏回车/点搜索触发：重置到第一页
     private void DoCommunitySearch()

@@ -559,12 +559,13 @@ namespace MCLauncher
                 args.AddRange(LaunchArguments.BuildJvmArgs(version, options, versionDir, nativesDir));
                 args.AddRange(LaunchArguments.BuildGameArgs(version, options, versionDir));
                 // The script starts with chcp 65001 so the console reads the file as UTF-8,
-                // matching Encoding.UTF8 below; paths with Chinese characters would otherwise
-                // garble. cd /d switches drive as well as folder, so relative game paths resolve
-                // against versionDir.
+                // written below without a byte-order mark, which cmd would read as part of the
+                // first command; paths with Chinese characters would otherwise garble. cd /d
+                // switches drive as well as folder, so relative game paths resolve against
+                // versionDir.
                 var script = "@echo off\r\nchcp 65001 >nul\r\ncd /d \"" + versionDir + "\"\r\n\"" + options.JavaExe + "\" " +
                     string.Join(" ", args.Select(Quote)) + "\r\n";
-                File.WriteAllText(dialog.FileName, script, Encoding.UTF8);
+                File.WriteAllText(dialog.FileName, script, new UTF8Encoding(false));
                 AppendLog("[提示] 启动脚本已导出：" + dialog.FileName);
             }
             catch (Exception ex)

@@ -44,9 +44,9 @@ public partial class MainWindow : Window
         try
         {
             if (Directory.Exists(v.VersionDir)) Directory.Delete(v.VersionDir, true);
-            // _versions still lists the deleted id because RefreshVersions runs later, so it is
-            // filtered out by hand. Every other installed id stays in the store.
-            VersionProfileStore.Prune(_versions.Select(x => x.Id).Where(id => id != v.Id));
+            // The folders are scanned again after the delete, so the deleted id is gone unless
+            // another game folder holds it. Every other installed id stays in the store.
+            VersionProfileStore.Prune(_folders.Select(f => f.Path).SelectMany(VersionRepository.Scan).Select(x => x.Id));
             AppendLog("[提示] 已删除版本 " + v.Id + "。");
             // Clear the selection and hide the panel before refreshing, so nothing still points at
             // the removed directory.

@@ -472,10 +472,10 @@ public partial class MainWindow
         TxtMemUsed.Text = $"{availableMb / 1024.0:0.0} GB / {totalMb / 1024.0:0.0} GB";
         TxtMemGame.Text = $"{allocMb / 1024.0:0.0} GB";
 
-        // The first segment of the bar is drawn from availableMb, the second from the allocation.
-        // The allocation segment is capped at 1 - usedPct, so both together never pass the end of
-        // the bar.
-        double usedPct = Math.Clamp((double)availableMb / totalMb, 0, 1);
+        // The first segment of the bar is the memory in use (total less available), the second
+        // the allocation. The allocation segment is capped at 1 - usedPct, so both together never
+        // pass the end of the bar.
+        double usedPct = Math.Clamp((double)(totalMb - availableMb) / totalMb, 0, 1);
         double gamePct = Math.Clamp((double)allocMb / totalMb, 0, Math.Max(0, 1 - usedPct));
         double usedEnd = usedPct;
         // Each pair of stops sharing one offset gives a hard edge between colours. Example: total

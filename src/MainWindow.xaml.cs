@@ -326,6 +326,10 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            // The saved account can no longer be refreshed: dropping it brings back the sign-in
+            // button and clears its expired token, so it is not used for launching.
+            _cachedAccount = null;
+            SetOnlineMode();
             TxtLoginState.Text = "自动登录失败，请点击「正版登录」重新登录";
             AppendLog("[警告] 微软自动登录失败：" + ex.Message);
         }

@@ -64,8 +64,6 @@ public static class AvatarGenerator
             // Skin width sets the texel scale, e.g. a 128-wide skin gives scale 2 and reads 16x16
             // regions.
             int scale = Math.Max(1, frame.PixelWidth / 64);
-            // The face, left and top regions are read at scale, but RasterQuad indexes them as
-            // 8x8, so at scale above 1 only the top-left eighth-rows are sampled.
             byte[] face = ReadRegion(frame, 8 * scale, 8 * scale, 8 * scale);
             byte[] left = ReadRegion(frame, 0, 8 * scale, 8 * scale);
             byte[] top = ReadRegion(frame, 8 * scale, 0, 8 * scale);
@@ -148,7 +146,7 @@ public static class AvatarGenerator
         return buffer;
     }
 
-    /// 把正面、左面、顶面三个 8x8 面（以及可选的第二层）投影成 3D 头部，用软件光栅化绘制到位图
+    /// 把正面、左面、顶面三个正方形纹理面（以及可选的第二层）投影成 3D 头部，用软件光栅化绘制到位图
     private static BitmapSource RenderHead(int size, byte[] face, byte[] left, byte[] top,
         byte[] hatFace, byte[] hatLeft, byte[] hatTop)
     {
@@ -269,9 +267,10 @@ public static class AvatarGenerator
         return buffer;
     }
 
-    /// 把一个 8x8 纹理面光栅化到已投影的四边形上，按最近邻取样，保证放大之后依然是清晰硬朗的像素块
+    /// 把一个正方形纹理面（8x8，高清皮肤为 16x16 等）光栅化到已投影的四边形上，按最近邻取样，保证放大之后依然是清晰硬朗的像素块
     private static void RasterQuad(double[][] corners, byte[] tex, double shade, bool blend, byte[] buffer, int size)
     {
+        int side = (int)Math.Sqrt(tex.Length / 4);
         var pa = corners[0];
         var pb = corners[1];
         var pd = corners[3];
@@ -297,10 +296,10 @@ public static class AvatarGenerator
             double beta = (e1x * ry - e1y * rx) / det;
             if (alpha < 0 || alpha > 1 || beta < 0 || beta > 1) continue;
             // Clamping handles alpha or beta exactly equal to 1, which would otherwise index texel
-            // 8.
-            int tx = Math.Clamp((int)(alpha * 8), 0, 7);
-            int ty = Math.Clamp((int)(beta * 8), 0, 7);
-            int t = (ty * 8 + tx) * 4;
+            // side, one past the last.
+            int tx = Math.Clamp((int)(alpha * side), 0, side - 1);
+            int ty = Math.Clamp((int)(beta * side), 0, side - 1);
+            int t = (ty * side + tx) * 4;
             byte a = tex[t + 3];
             // Fully transparent texels leave the pixel untouched, so gaps in the hat show the base
             // layer.

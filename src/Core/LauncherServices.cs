@@ -205,11 +205,16 @@ public static class VersionProfileStore
         {
             if (!File.Exists(FilePath)) return;
             var list = JsonSerializer.Deserialize<List<VersionProfile>>(File.ReadAllText(FilePath), Options);
-            // Ids are keyed case-insensitively. If two profiles differ only in case, ToDictionary
-            // throws, and the catch below leaves the cache empty.
-            if (list != null) _cache = list.ToDictionary(p => p.Id, p => p, StringComparer.OrdinalIgnoreCase);
+            // Ids are keyed case-insensitively. If two profiles differ only in case, the first is
+            // kept.
+            if (list != null) _cache = list.DistinctBy(p => p.Id, StringComparer.OrdinalIgnoreCase).ToDictionary(p => p.Id, p => p, StringComparer.OrdinalIgnoreCase);
         }
-        catch { _cache = new(StringComparer.OrdinalIgnoreCase); }
+        catch
+        {
+            _cache = new(StringComparer.OrdinalIgnoreCase);
+            // 读不出的文件留一份 .bak，免得下一次保存覆盖掉其余版本的设置
+            try { File.Copy(FilePath, FilePath + ".bak", true); } catch { }
+        }
     }
 
     public static VersionProfile Get(string id)

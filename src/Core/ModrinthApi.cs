@@ -99,8 +99,11 @@ public static class ModrinthApi
 
         // 对冲请求：先打首选源；超过 HedgeDelay 仍未返回则再打备选源，
         // 备选源成功就用它，失败则继续等首选源（收尾时取消未完成的请求）。
+        // SetSource may replace _bases while this request is in flight, so the hedge keeps the
+        // pair it started with.
+        var bases = _bases;
         var first = _preferred;
-        var primary = Http.GetStringAsync(_bases[first] + path, cts.Token);
+        var primary = Http.GetStringAsync(bases[first] + path, cts.Token);
         try
         {
             // If the delay wins, the primary request keeps running and can still be returned
@@ -109,7 +112,7 @@ public static class ModrinthApi
                 return await primary;
 
             var other = 1 - first;
-            var secondary = Http.GetStringAsync(_bases[other] + path, cts.Token);
+            var secondary = Http.GetStringAsync(bases[other] + path, cts.Token);
             try
             {
                 var result = await secondary;
@@ -137,7 +140,7 @@ public static class ModrinthApi
             // Unreachable while fallback is off, because that case returns before the try block.
             if (!_allowFallback) throw; // offline / nothing to fall back to
             var other = 1 - first;
-            var result = await Http.GetStringAsync(_bases[other] + path, cts.Token);
+            var result = await Http.GetStringAsync(bases[other] + path, cts.Token);
             _preferred = other;
             return result;
         }
@@ -275,9 +278,10 @@ public static class ModrinthApi
     /// <summary>流式下载一次（指定 URL），报告进度。</summary>
     private static async Task DownloadCoreAsync(string url, string target, Action<double>? onProgress)
     {
-        // No timeout token is used here, so a download is bounded only by the handler's connect
-        // timeout and the server.
-        using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+        // LongTimeout bounds each wait on the server, for the headers and then for every read of
+        // the body, so a stalled download fails and falls back while a slow, steady one goes on.
+        using var cts = new CancellationTokenSource(LongTimeout);
+        using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cts.Token);
         response.EnsureSuccessStatusCode();
         // 防御「200 OK 但实际是错误页/HTML」：Content-Type 为 html 即视为失败
         var mediaType = response.Content.Headers.ContentType?.MediaType;
@@ -285,13 +289,14 @@ public static class ModrinthApi
             throw new HttpRequestException("下载源返回了错误页面");
         var total = response.Content.Headers.ContentLength ?? -1;
 
-        await using var src = await response.Content.ReadAsStreamAsync();
+        await using var src = await response.Content.ReadAsStreamAsync(cts.Token);
         await using var dst = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
         var buffer = new byte[81920];
         long read = 0;
         int n;
-        while ((n = await src.ReadAsync(buffer)) > 0)
+        while ((n = await src.ReadAsync(buffer, cts.Token)) > 0)
         {
+            cts.CancelAfter(LongTimeout);
             await dst.WriteAsync(buffer.AsMemory(0, n));
             read += n;
             // Progress is reported only when Content-Length is known; it may pass 100 if the body

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -20,7 +21,7 @@ namespace MCLauncher.Core;
 /// 网络策略：
 ///   - check 只取 releases/latest，15s 超时，
 ///     断网/超时/解析失败一律静默忽略。
-///   - download 走流式写入 .part，完成后原子 Move，末尾做 MZ 头校验，
+///   - download 走流式写入 .part，完成后原子 Move，末尾做 MZ 头校验（Release 给出摘要时再核对 SHA-256），
 ///     任何一步失败自动切到镜像端点重试。
 ///   - 覆盖当前 exe 的动作交给 .cmd 脚本：进程自己无法覆盖自己正在运行的 exe。
 /// </summary>
@@ -126,6 +127,7 @@ public static class Updater
             var notes = root.TryGetProperty("body", out var b) ? b.GetString() ?? "" : "";
 
             string? downloadUrl = feed.Url;
+            string? sha256 = null;
             if (root.TryGetProperty("assets", out var assets) && assets.ValueKind == JsonValueKind.Array)
             {
                 foreach (var asset in assets.EnumerateArray())
@@ -136,6 +138,10 @@ public static class Updater
                         if (asset.TryGetProperty("browser_download_url", out var u)
                             && !string.IsNullOrEmpty(u.GetString()))
                             downloadUrl = u.GetString();
+                        // GitHub 给每个资产算好的摘要（"sha256:<hex>"），下载后用它核对整个文件
+                        if (asset.TryGetProperty("digest", out var d) && d.GetString() is { } digest
+                            && digest.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase))
+                            sha256 = digest[7..];
                         break;
                     }
                 }
@@ -150,7 +156,8 @@ public static class Updater
                 Version = tag.TrimStart('v', 'V'),
                 Notes = notes,
                 Url = downloadUrl!,
-                Page = feed.Page
+                Page = feed.Page,
+                Sha256 = sha256
             };
         }
         catch { return null; }
@@ -175,7 +182,7 @@ public static class Updater
 
     /// <summary>
     /// 流式下载。progress 为 0-100。
-    /// 先写 .part，最后原子 Move；末尾做 PE 头校验，防止把 HTML 错误页落盘当成 exe。
+    /// 先写 .part，最后原子 Move；末尾做 PE 头校验，防止把 HTML 错误页落盘当成 exe；有摘要时再核对 SHA-256。
     /// 主地址失败（404 / 连接超时 / 断流）时切镜像再试一次。
     /// </summary>
     public static async Task DownloadAsync(UpdateInfo info, UpdateFeed feed, IProgress<double>? progress, CancellationToken token)
@@ -187,7 +194,7 @@ public static class Updater
         {
             try
             {
-                await DownloadCoreAsync(url!, PendingFile, progress, token);
+                await DownloadCoreAsync(url!, PendingFile, info.Sha256, progress, token);
                 File.WriteAllText(PendingInfoFile, info.Version);
                 return;
             }
@@ -201,7 +208,7 @@ public static class Updater
         throw last ?? new InvalidOperationException("没有可用的下载地址");
     }
 
-    private static async Task DownloadCoreAsync(string url, string target, IProgress<double>? progress, CancellationToken token)
+    private static async Task DownloadCoreAsync(string url, string target, string? sha256, IProgress<double>? progress, CancellationToken token)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
         cts.CancelAfter(TimeSpan.FromMinutes(10));
@@ -236,6 +243,10 @@ public static class Updater
             var head = new byte[2];
             if (await fs.ReadAsync(head, cts.Token) < 2 || head[0] != (byte)'M' || head[1] != (byte)'Z')
                 throw new InvalidOperationException("下载的文件不是有效的程序");
+            // 镜像下载的文件也按 Release 的摘要核对
+            fs.Position = 0;
+            if (sha256 != null && !string.Equals(Convert.ToHexString(await SHA256.HashDataAsync(fs, cts.Token)), sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("下载的文件与 Release 的 SHA-256 摘要不符");
         }
 
         File.Move(temp, target, overwrite: true);

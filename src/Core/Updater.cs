@@ -24,4 +24,6 @@ public class UpdateInfo
     public string Notes { get; init; } = "";
     public string Url { get; init; } = "";
     public string Page { get; init; } = "";
+    /// <summary>Release 资产的 SHA-256（十六进制）；源没有给出摘要时为 null。</summary>
+    public string? Sha256 { get; init; }
 }

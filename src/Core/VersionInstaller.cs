@@ -109,7 +109,9 @@ public class VersionInstaller
 
     private async Task DownloadAssetIndexAsync(string url, string indexPath, CancellationToken ct)
     {
-        if (File.Exists(indexPath)) return;
+        // 上次安装中断留下的残缺索引解析不了，重新下载
+        try { if (File.Exists(indexPath) && JsonNode.Parse(File.ReadAllText(indexPath)) is JsonObject) return; }
+        catch (System.Text.Json.JsonException) { }
         var resp = await VersionManifest.Http.GetStringAsync(DownloadSources.Primary(url, _source), ct);
         await File.WriteAllTextAsync(indexPath, resp, ct);
     }

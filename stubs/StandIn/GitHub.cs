@@ -1,6 +1,6 @@
 // Stands in for GitHub releases: api.github.com /repos/{owner}/{repo}/releases/latest and github.com, which serves
 // the release assets (/{owner}/{repo}/releases/download/{tag}/{name} and /{owner}/{repo}/releases/latest/download/{name}).
-// Releases come from data/github.json; each asset is made here: "MZ" and then filler, 1.5 MiB, as Updater checks.
+// Releases come from data/github.json; each asset is made here: "MZ" and then filler, 1.5 MiB, as Updater checks, listed with its SHA-256 "digest".
 using System.Text.Json.Nodes;
 
 static class GitHub
@@ -33,6 +33,7 @@ static class GitHub
             {
                 ["name"] = (string)a!, ["size"] = Asset(tag).Length, ["content_type"] = "application/octet-stream",
                 ["browser_download_url"] = $"https://github.com/{repo}/releases/download/{tag}/{a}",
+                ["digest"] = "sha256:" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Asset(tag))),
             }).ToArray()),
         };
     }

@@ -164,6 +164,7 @@ public class LaunchArgumentsTests
     [InlineData("org.lwjgl:lwjgl:3.3.1", "org/lwjgl/lwjgl/3.3.1/lwjgl-3.3.1.jar")]
     [InlineData("org.lwjgl:lwjgl:3.3.1:natives-windows", "org/lwjgl/lwjgl/3.3.1/lwjgl-3.3.1-natives-windows.jar")]
     [InlineData("net.x:y:1:natives-windows@zip", "net/x/y/1/y-1-natives-windows.zip")]
+    [InlineData("net.x:y:1@zip", "net/x/y/1/y-1.zip")]
     [InlineData("net.x:y", null)]
     public void MavenNameMapsToLibraryPath(string coord, string? path) =>
         Assert.Equal(path?.Replace('/', Path.DirectorySeparatorChar), MavenName.Parse(coord)?.ToPath());

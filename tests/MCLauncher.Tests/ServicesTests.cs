@@ -29,6 +29,9 @@ public class VersionServiceTests
     {
         using var mc = new TempDir();
         var remote = (await VersionManifest.FetchBySourceAsync(source)).Single(v => v.Id == "1.21.1");
+        // an index cut short by a cancelled install is fetched again
+        Directory.CreateDirectory(mc.Combine("assets", "indexes"));
+        File.WriteAllText(mc.Combine("assets", "indexes", "17.json"), """{"objects": {""");
         await new VersionInstaller(4, 0, source).InstallAsync(mc.Path, remote);
 
         var json = JsonNode.Parse(File.ReadAllText(mc.Combine("versions", "1.21.1", "1.21.1.json")))!;
@@ -154,6 +157,7 @@ public class SkinAndUpdateTests : IDisposable
             var info = (await Updater.CheckAsync(feed))!;
             Assert.Equal(("0.2.0", "新版本：修复若干问题。", "https://github.com/example/launcher/releases/download/v0.2.0/ZeroLauncher.exe", "https://github.com/example/launcher/releases/latest"),
                 (info.Version, info.Notes, info.Url, info.Page));
+            Assert.Equal(64, info.Sha256!.Length);
         }
         finally { File.Delete(path); }
     }
@@ -197,6 +201,15 @@ public class SkinAndUpdateTests : IDisposable
             var feed = new UpdateFeed { Mirror = "https://github.com/example/launcher/releases/latest/download/ZeroLauncher.exe" };
             await Updater.DownloadAsync(small, feed, null, default);
             Assert.Equal((true, "0.2.0"), (Updater.HasPending, Updater.PendingVersion));
+            Updater.DiscardPending();
+
+            // a mirror still serving the old build does not match the release's digest
+            var info = (await Updater.CheckAsync(new UpdateFeed { Owner = "example", Repo = "launcher" }))!;
+            var stale = new UpdateFeed { Mirror = "https://github.com/example/launcher-old/releases/latest/download/ZeroLauncher.exe" };
+            ex = await Assert.ThrowsAsync<InvalidOperationException>(() => Updater.DownloadAsync(
+                new UpdateInfo { Version = "0.2.0", Url = small.Url, Sha256 = info.Sha256 }, stale, null, default));
+            Assert.Equal("下载的文件与 Release 的 SHA-256 摘要不符", ex.Message);
+            Assert.False(Updater.HasPending);
         }
         finally
         {

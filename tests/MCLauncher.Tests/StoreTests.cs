@@ -87,15 +87,23 @@ public class StoreTests
             Assert.Equal(["a-test"], SavedIds());
             Assert.Equal(("b-test", ""), (VersionProfileStore.Get("b-test").Id, VersionProfileStore.Get("b-test").DisplayName));
 
-            // An import copies the file over; the store reads it again.
-            File.WriteAllText(path, """[{ "Id": "c-test", "DisplayName": "丙" }]""");
+            // An import copies the file over; the store reads it again. Ids differing only in case keep the first.
+            File.WriteAllText(path, """[{ "Id": "c-test", "DisplayName": "丙" }, { "Id": "d-test" }, { "Id": "C-TEST" }]""");
             VersionProfileStore.Load(reload: true);
-            Assert.Equal("丙", VersionProfileStore.Get("c-test").DisplayName);
+            Assert.Equal(("丙", "d-test"), (VersionProfileStore.Get("c-test").DisplayName, VersionProfileStore.Get("d-test").Id));
+
+            // an unreadable file is kept aside before the next save replaces it
+            File.WriteAllText(path, "[{");
+            VersionProfileStore.Load(reload: true);
+            VersionProfileStore.Save(new VersionProfile { Id = "e-test" });
+            Assert.Equal("[{", File.ReadAllText(path + ".bak"));
+            Assert.Equal(["e-test"], SavedIds());
         }
         finally
         {
             VersionProfileStore.Prune([]);
             File.Delete(path);
+            File.Delete(path + ".bak");
         }
     }
 
