@@ -70,7 +70,8 @@ public partial class MainWindow
         TxtMcDir.Text = mc;
         _versions = VersionRepository.Scan(mc);
         // 版本隔离设置跟随版本目录走：清理已不存在版本的残留设置（各游戏文件夹的版本都算在内）
-        VersionProfileStore.Prune(_folders.Select(f => f.Path).Append(mc).SelectMany(VersionRepository.Scan).Select(v => v.Id));
+        VersionProfileStore.Prune(_folders.Select(f => f.Path).Except([mc], StringComparer.OrdinalIgnoreCase)
+            .SelectMany(VersionRepository.Scan).Concat(_versions).Select(v => v.Id));
         _versionItems = _versions.Select(v => new VersionItem
         {
             Version = v,
