@@ -34,7 +34,7 @@ public class AppSettings
     public int DownloadSource { get; set; }    // 0 自动 / 1 BMCLAPI / 2 Mojang
     public int VersionListSource { get; set; }   // 版本列表源：0 自动 / 1 BMCLAPI / 2 Mojang
     public int DownloadSpeedLimit { get; set; }    // 下载速度上限（KB/s，0 = 不限速）
-    public int CommunitySource { get; set; }    // 社区内容（模组 / 资源 / 整合包）来源（0 自动 / 1 Modrinth / 2 CurseForge）
+    public int CommunitySource { get; set; }    // 社区内容（模组 / 资源 / 整合包）来源（0 官方优先 / 1 镜像优先 / 2 仅官方）
     public int CommunityFileNameFormat { get; set; }   // 社区内容文件名格式（0 下载源默认 / 1 名称-版本-加载器-游戏版本）
     public int ModTitleMode { get; set; }   // 模组标题显示（0 自动 / 1 中文 / 2 原名）
     public bool NotifyReleaseUpdate { get; set; }   // 启动器版本更新通知

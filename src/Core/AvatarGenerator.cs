@@ -16,7 +16,7 @@ namespace MCLauncher.Core;
 public static class AvatarGenerator
 {
     // 8x8 索引像素（行优先，H=发色 S=肤色 W=眼白 P=眼睛 N=鼻影 M=嘴角）
-    private static readonly string Head = "HHHHHHHHHHHHHHHHHSSSSSSHHSSSSSSHSWPSSPWSSSSSSSSSSSSNNSSSSSMMMMSS";
+    private static readonly string FacePattern = "HHHHHHHHHHHHHHHHHSSSSSSHHSSSSSSHSWPSSPWSSSSSSSSSSSSNNSSSSSMMMMSS";
 
     // Steve 正脸像素表，取自原版 steve 皮肤贴图（头部六面展开中的正面）
     private static readonly string[][] StevePixels =
@@ -86,7 +86,7 @@ public static class AvatarGenerator
         // Hash bytes 3, 4 and 5 choose skin, hair and eye tones independently, so the same name
         // always gives the same colours.
         Color hair = steve ? SteveHair : HairTones[hash[4] % HairTones.Length];
-        byte[] face = steve ? BuildSteveFace() : BuildFace(Head, hair, SkinTones[hash[3] % SkinTones.Length], EyeTones[hash[5] % EyeTones.Length]);
+        byte[] face = steve ? BuildSteveFace() : BuildFace(FacePattern, hair, SkinTones[hash[3] % SkinTones.Length], EyeTones[hash[5] % EyeTones.Length]);
         // Name avatars have no hat layer; the top is the hair colour lightened by 1.12 and the
         // side is plain hair.
         return RenderHead(size, face, SolidFace(hair), SolidFace(Scale(hair, 1.12)), null, null, null);
@@ -118,7 +118,7 @@ public static class AvatarGenerator
         var mouth = Scale(skin, 0.60);
         for (int i = 0; i < 64; i++)
         {
-            // Any letter outside H,S,W,P,N,M falls back to skin, so a typo in Head cannot throw.
+            // Any letter outside H,S,W,P,N,M falls back to skin, so a typo in FacePattern cannot throw.
             Color c = pattern[i] switch
             {
                 'H' => hair,

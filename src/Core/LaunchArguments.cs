@@ -137,10 +137,10 @@ public static class LaunchArguments
         }
 
         // 窗口分辨率
-        string gw = string.IsNullOrWhiteSpace(opt.GameWidth) ? "854" : opt.GameWidth;
-        string gh = string.IsNullOrWhiteSpace(opt.GameHeight) ? "480" : opt.GameHeight;
-        if (!args.Contains("--width"))  { args.Add("--width");  args.Add(gw); }
-        if (!args.Contains("--height")) { args.Add("--height"); args.Add(gh); }
+        string width = string.IsNullOrWhiteSpace(opt.GameWidth) ? "854" : opt.GameWidth;
+        string height = string.IsNullOrWhiteSpace(opt.GameHeight) ? "480" : opt.GameHeight;
+        if (!args.Contains("--width"))  { args.Add("--width");  args.Add(width); }
+        if (!args.Contains("--height")) { args.Add("--height"); args.Add(height); }
 
         // 额外自定义游戏参数（如 --demo、--fullscreen 等）
         if (!string.IsNullOrWhiteSpace(opt.ExtraGameArgs))

@@ -88,9 +88,9 @@ public static class VersionManifest
     {
         string json = await Http.GetStringAsync(manifestUrl, ct);
         var root = JsonNode.Parse(json) as JsonObject ?? throw new InvalidDataException("版本清单格式错误");
-        var lat = root["latest"] as JsonObject;
+        var latest = root["latest"] as JsonObject;
         // A missing "latest" object or field gives null for that value.
-        return new(lat?["release"]?.GetValue<string>(), lat?["snapshot"]?.GetValue<string>());
+        return new(latest?["release"]?.GetValue<string>(), latest?["snapshot"]?.GetValue<string>());
     }
 
     private static List<RemoteVersion> ParseVersions(JsonObject root)
@@ -160,21 +160,21 @@ public class VersionProfile
     {
         string main = json["mainClass"]?.GetValue<string>() ?? "";
         string id = (json["id"]?.GetValue<string>() ?? "").ToLowerInvariant();
-        string? X(string[] keys)
+        string? FirstKeyInId(string[] keys)
         {
             foreach (var k in keys) if (id.Contains(k)) return k;
             return null;
         }
         // Checks run in order, and the first match wins. The id is lowercased and mainClass is
         // compared ignoring case, so "Fabric" and "fabric" both match.
-        if (main.Contains("fabric", System.StringComparison.OrdinalIgnoreCase) || X(new[] { "fabric" }) != null) return "Fabric";
-        if (main.Contains("quilt", System.StringComparison.OrdinalIgnoreCase) || X(new[] { "quilt" }) != null) return "Quilt";
+        if (main.Contains("fabric", System.StringComparison.OrdinalIgnoreCase) || FirstKeyInId(new[] { "fabric" }) != null) return "Fabric";
+        if (main.Contains("quilt", System.StringComparison.OrdinalIgnoreCase) || FirstKeyInId(new[] { "quilt" }) != null) return "Quilt";
         // This must come before the Forge check because "forge" is a substring of "neoforge".
         // Otherwise NeoForge versions would be reported as Forge.
-        if (main.Contains("neoforge", System.StringComparison.OrdinalIgnoreCase) || X(new[] { "neoforge" }) != null) return "NeoForge";
-        if (main.Contains("forge", System.StringComparison.OrdinalIgnoreCase) || X(new[] { "forge" }) != null) return "Forge";
-        if (main.Contains("optifine", System.StringComparison.OrdinalIgnoreCase) || X(new[] { "optifine" }) != null) return "OptiFine";
-        if (main.Contains("liteloader", System.StringComparison.OrdinalIgnoreCase) || X(new[] { "liteloader" }) != null) return "LiteLoader";
+        if (main.Contains("neoforge", System.StringComparison.OrdinalIgnoreCase) || FirstKeyInId(new[] { "neoforge" }) != null) return "NeoForge";
+        if (main.Contains("forge", System.StringComparison.OrdinalIgnoreCase) || FirstKeyInId(new[] { "forge" }) != null) return "Forge";
+        if (main.Contains("optifine", System.StringComparison.OrdinalIgnoreCase) || FirstKeyInId(new[] { "optifine" }) != null) return "OptiFine";
+        if (main.Contains("liteloader", System.StringComparison.OrdinalIgnoreCase) || FirstKeyInId(new[] { "liteloader" }) != null) return "LiteLoader";
         // This is returned when neither mainClass nor id names a known loader, including when both
         // fields are missing.
         return "原版";
@@ -276,10 +276,9 @@ public static class VersionProfileStore
     {
         try
         {
-            var path = FoldersPath;
             // Duplicates are removed ignoring case, and the first spelling and order are kept.
             var list = folders.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            File.WriteAllText(path, JsonSerializer.Serialize(list, Options));
+            File.WriteAllText(FoldersPath, JsonSerializer.Serialize(list, Options));
         }
         catch { }
     }

@@ -87,14 +87,14 @@ public static class NativeExtractor
         foreach (var entry in zip.Entries)
         {
             if (entry.FullName.EndsWith('/')) continue; // 目录项
-            var stem = Path.GetFileName(entry.FullName);
-            if (string.IsNullOrEmpty(stem) || stem.StartsWith(".") || entry.FullName.StartsWith("META-INF/", StringComparison.OrdinalIgnoreCase))
+            var fileName = Path.GetFileName(entry.FullName);
+            if (string.IsNullOrEmpty(fileName) || fileName.StartsWith(".") || entry.FullName.StartsWith("META-INF/", StringComparison.OrdinalIgnoreCase))
                 continue;
-            var ext = Path.GetExtension(stem).ToLowerInvariant();
+            var ext = Path.GetExtension(fileName).ToLowerInvariant();
             if (ext is not (".dll" or ".so" or ".dylib" or ".jnilib")) continue;
             // Entries are flattened to their file name, so same-named files from different folders
             // or jars overwrite each other, and the last one wins.
-            var dest = Path.Combine(nativesDir, stem);
+            var dest = Path.Combine(nativesDir, fileName);
             try
             {
                 entry.ExtractToFile(dest, overwrite: true);

@@ -194,7 +194,7 @@ public static class Updater
         {
             try
             {
-                await DownloadCoreAsync(url!, PendingFile, info.Sha256, progress, token);
+                await DownloadCoreAsync(url, PendingFile, info.Sha256, progress, token);
                 File.WriteAllText(PendingInfoFile, info.Version);
                 return;
             }
@@ -261,7 +261,7 @@ public static class Updater
 
         try
         {
-            var exe = Environment.ProcessPath!;
+            var exe = Environment.ProcessPath;
             if (string.IsNullOrEmpty(exe) || !File.Exists(exe))
             {
                 TryDelete(PendingFile);
@@ -284,10 +284,10 @@ public static class Updater
                 $"del \"{oldFile}\" >nul 2>nul\r\n" +
                 "del \"%~f0\" >nul 2>nul\r\n";
 
-            var cmd = AppPaths.DataFile("apply-update.cmd");
-            File.WriteAllText(cmd, script, new UTF8Encoding(false));
+            var scriptPath = AppPaths.DataFile("apply-update.cmd");
+            File.WriteAllText(scriptPath, script, new UTF8Encoding(false));
 
-            Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"{cmd}\"")
+            Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"{scriptPath}\"")
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,

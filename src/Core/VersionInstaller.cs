@@ -41,9 +41,9 @@ public class VersionInstaller
         var clientDl = versionJson["downloads"]?["client"];
         if (clientDl != null)
         {
-            var cUrl = clientDl["url"]?.GetValue<string>();
-            if (!string.IsNullOrEmpty(cUrl))
-                items.Add(new DownloadItem { Url = DownloadSources.Primary(cUrl, _source), FallbackUrl = DownloadSources.Secondary(cUrl, _source), TargetPath = Path.Combine(versionDir, remote.Id + ".jar"), Sha1 = clientDl["sha1"]?.GetValue<string>(), Size = clientDl["size"]?.GetValue<long>() ?? 0 });
+            var clientUrl = clientDl["url"]?.GetValue<string>();
+            if (!string.IsNullOrEmpty(clientUrl))
+                items.Add(new DownloadItem { Url = DownloadSources.Primary(clientUrl, _source), FallbackUrl = DownloadSources.Secondary(clientUrl, _source), TargetPath = Path.Combine(versionDir, remote.Id + ".jar"), Sha1 = clientDl["sha1"]?.GetValue<string>(), Size = clientDl["size"]?.GetValue<long>() ?? 0 });
         }
 
         // 依赖库 + natives
@@ -138,11 +138,11 @@ public class VersionInstaller
             var size = obj["size"]?.GetValue<long>() ?? 0;
             if (string.IsNullOrEmpty(hash) || hash.Length < 2) continue;
 
-            var primary = $"https://resources.download.minecraft.net/{hash[..2]}/{hash}";
+            var officialUrl = $"https://resources.download.minecraft.net/{hash[..2]}/{hash}";
             result.Add(new DownloadItem
             {
-                Url = DownloadSources.Primary(primary, _source),
-                FallbackUrl = DownloadSources.Secondary(primary, _source),
+                Url = DownloadSources.Primary(officialUrl, _source),
+                FallbackUrl = DownloadSources.Secondary(officialUrl, _source),
                 TargetPath = Path.Combine(objectsDir, hash[..2], hash),
                 Sha1 = hash,
                 Size = size,
