@@ -11,9 +11,9 @@ public partial class MainWindow : Window
     /// <summary>从版本列表推导出可选的游戏版本 / 加载器</summary>
     private void RebuildDetailFilters()
     {
-        var gameVersions = _detailVersions!.SelectMany(v => v.Version.GameVersions)
+        var gameVersions = _detailVersions.SelectMany(v => v.Version.GameVersions)
             .Distinct().ToList();
-        var loaders = _detailVersions!.SelectMany(v => v.Version.Loaders)
+        var loaders = _detailVersions.SelectMany(v => v.Version.Loaders)
             .Distinct().ToList();
         // Arguments are swapped to sort descending, e.g. 1.21 before 1.20.4 before 1.20.
         gameVersions.Sort((a, b) => CompareGameVersion(b, a)); // 新版本在前
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
     {
         // Ignores changes while the lists are being rebuilt and while the detail page is hidden,
         // when _detailVersions may not be loaded.
-        if (_suppressSearchOptions || DlPageDetail == null! || DlPageDetail.Visibility != Visibility.Visible)
+        if (_suppressSearchOptions || DlPageDetail == null || DlPageDetail.Visibility != Visibility.Visible)
             return;
         ApplyDetailFilter();
     }
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             ? (DlDetailLoader.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString()
             : null);
 
-        var filtered = _detailVersions!.Where(v =>
+        var filtered = _detailVersions.Where(v =>
             (game == null || v.Version.GameVersions.Contains(game)) &&
             (loader == null || v.Version.Loaders.Contains(loader))).ToList();
 
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
     {
         // Can fire during XAML initialization before DlVersions exists, and before any list has
         // been fetched.
-        if (DlVersions == null! || _downloadVersions.Count == 0) return;
+        if (DlVersions == null || _downloadVersions.Count == 0) return;
         // Index 1 is not listed, so it falls to the default and shows every type.
         IEnumerable<RemoteVersion> filtered = DlFilter.SelectedIndex switch
         {
@@ -406,9 +406,9 @@ public partial class MainWindow : Window
             if (ChkDlWithOptiFine.IsChecked == true)
             {
                 DlBtnInstall.Content = "安装 OptiFine";
-                var finished = await InstallOptiFineAsync(remote.Id, modsDir);
+                var optiFineId = await InstallOptiFineAsync(remote.Id, modsDir);
                 // OptiFine may yield its own version id; a null result keeps the previous finalId.
-                if (finished != null) finalId = finished;
+                if (optiFineId != null) finalId = optiFineId;
             }
 
             // Fabric API：有 Modrinth API，直接按游戏版本匹配 Fabric 的文件
@@ -485,7 +485,7 @@ public partial class MainWindow : Window
     private void OnSettingsNavChanged(object sender, RoutedEventArgs e)
     {
         // Nav radio buttons can raise Checked during XAML loading before the pages are created.
-        if (SetPageLaunch == null! || SetPagePersonalize == null! || SetPageOther == null!) return;
+        if (SetPageLaunch == null || SetPagePersonalize == null || SetPageOther == null) return;
         bool toLaunch = SetNavLaunch.IsChecked == true;
         bool toPersonalize = SetNavPersonalize.IsChecked == true;
         SetPageLaunch.Visibility = toLaunch ? Visibility.Visible : Visibility.Collapsed;

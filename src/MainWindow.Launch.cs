@@ -60,12 +60,12 @@ public partial class MainWindow
         if (TxtLaunchSummary == null) return;
         if (_selected == null) { TxtLaunchSummary.Text = ""; return; }
         var p = _selected.Profile;
-        var java = !string.IsNullOrWhiteSpace(p.JavaPath) ? p.JavaPath
+        var javaText = !string.IsNullOrWhiteSpace(p.JavaPath) ? p.JavaPath
             : AutoJava(_selected.Version.RequiredJavaMajor) is { } j ? $"Java {j.MajorVersion}" : "未找到 Java";
         var memory = ProfileMemoryMb(p, int.TryParse(TxtMemory.Text.Trim(), out var m) ? m : 2048);
         var online = LaunchOnline(p);
         var account = online ? "正版 " + (_account?.Name ?? "未登录") : "离线 " + ResolvePlayerName();
-        TxtLaunchSummary.Text = $"{_selected.Title} · {_selected.Loader} · {java} · {memory} MB · {account}";
+        TxtLaunchSummary.Text = $"{_selected.Title} · {_selected.Loader} · {javaText} · {memory} MB · {account}";
     }
 
     /// <summary>版本设置的登录方式优先；未设置时跟随主页所选模式。</summary>
@@ -328,7 +328,7 @@ public partial class MainWindow
         if (_selected == null) { AppendLog("[错误] 请先选择一个版本。"); return; }
         TxtLogStage.Text = "正在检查启动设置…";
         var options = BuildLaunchOptions();
-        if (options == null || _selected == null) { TxtLogStage.Text = "启动失败"; return; }
+        if (options == null) { TxtLogStage.Text = "启动失败"; return; }
         var version = _selected.Version;
         options.PreLaunchCommand = _settings.PreLaunchCommand;
         options.ProcessPriority = _settings.ProcessPriority;

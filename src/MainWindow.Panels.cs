@@ -21,15 +21,15 @@ public partial class MainWindow
         {
             // The skin is cached per account uuid; once cached it is always reused and never
             // downloaded again.
-            var cache = SkinCachePath(account.Uuid);
+            var cachePath = SkinCachePath(account.Uuid);
             byte[] bytes;
-            if (File.Exists(cache))
-                bytes = await File.ReadAllBytesAsync(cache);
+            if (File.Exists(cachePath))
+                bytes = await File.ReadAllBytesAsync(cachePath);
             else
             {
                 using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) };
                 bytes = await http.GetByteArrayAsync(account.SkinUrl);
-                try { await File.WriteAllBytesAsync(cache, bytes); } catch { } // 缓存文件纯属便利，写坏不致命
+                try { await File.WriteAllBytesAsync(cachePath, bytes); } catch { } // 缓存文件纯属便利，写坏不致命
             }
             // The 3D avatar is tried first and the flat one is the fallback; if both return null,
             // the existing avatar is kept.
@@ -54,10 +54,10 @@ public partial class MainWindow
     {
         if (IsOffline || _account is null)
         {
-            var offline = TxtPlayer.Text.Trim();
+            var offlineName = TxtPlayer.Text.Trim();
             // An empty or blank offline name falls back to "Steve", so launching always has a
             // player name.
-            return string.IsNullOrWhiteSpace(offline) ? "Steve" : offline;
+            return string.IsNullOrWhiteSpace(offlineName) ? "Steve" : offlineName;
         }
         return _account.Name;
     }
@@ -379,7 +379,7 @@ public partial class MainWindow
                 _ => "光影包"
             };
             SyncVersionFilter();
-            if (_communitySearched != CurrentResourceType())
+            if (_communitySearchedType != CurrentResourceType())
             {
                 // The keyword is cleared when the resource type changes so the old search text
                 // does not carry over to the new type.
@@ -539,8 +539,8 @@ public partial class MainWindow
             var result = await ModrinthApi.SearchAsync(DlSearchBox.Text.Trim(), type, FilterGameVersion(),
                 FilterLoader(), CurrentSort(), _page * PageSize, PageSize);
             _totalHits = result.TotalHits;
-            var title = _settings.ModTitleMode;
-            var items = result.Hits.Select(p => new ModrinthItem { Project = p, TitleMode = title }).ToList();
+            var titleMode = _settings.ModTitleMode;
+            var items = result.Hits.Select(p => new ModrinthItem { Project = p, TitleMode = titleMode }).ToList();
             DlResults.ItemsSource = items;
             // The first result is selected so that Install works without an extra click.
             if (items.Count > 0)
@@ -555,7 +555,7 @@ public partial class MainWindow
             DlCommunityStatus.Text = $"共 {_totalHits} 个结果{noGameVersion}";
             // Recording the searched type lets switching back to the same tab keep the existing
             // results instead of searching again.
-            _communitySearched = type;
+            _communitySearchedType = type;
             // 图标异步加载，失败不影响列表显示
             foreach (var item in items)
             {
@@ -611,7 +611,7 @@ public partial class MainWindow
         _detailItem = item;
         // Clearing the searched type makes the next tab change run a fresh search, since the
         // result list is hidden while the detail page is shown.
-        _communitySearched = null;
+        _communitySearchedType = null;
         DlPageCommunity.Visibility = Visibility.Collapsed;
         DlPageDetail.Visibility = Visibility.Visible;
         PlaySlideFade(DlPageDetail, 20, 0, 180);

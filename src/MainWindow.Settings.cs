@@ -427,12 +427,12 @@ public partial class MainWindow
         SldMemory.Maximum = (totalMb / 256) * 256;
         // Keeps the allocation already in the text box, or uses 2048 when it is not a number, then
         // clamps it to 256 up to the maximum.
-        int half = int.TryParse(TxtMemory.Text.Trim(), out int current) ? current : 2048;
-        half = Math.Clamp(half, 256, (int)SldMemory.Maximum);
+        int initialMb = int.TryParse(TxtMemory.Text.Trim(), out int current) ? current : 2048;
+        initialMb = Math.Clamp(initialMb, 256, (int)SldMemory.Maximum);
         _updatingMemory = true;
-        SldMemory.Value = half;
+        SldMemory.Value = initialMb;
         _updatingMemory = false;
-        TxtMemory.Text = half.ToString();
+        TxtMemory.Text = initialMb.ToString();
         UpdateMemoryUi(true);
     }
 
@@ -469,7 +469,7 @@ public partial class MainWindow
         // Falls back to the slider maximum so the divisions below never divide by zero.
         if (totalMb <= 0) totalMb = (int)SldMemory.Maximum;
         int allocMb = int.TryParse(TxtMemory.Text.Trim(), out int currentAlloc) ? Math.Max(256, currentAlloc) : 2048;
-        TxtMemUsed.Text = $"{availableMb / 1024.0:0.0} GB / {totalMb / 1024.0:0.0} GB";
+        TxtMemAvailable.Text = $"{availableMb / 1024.0:0.0} GB / {totalMb / 1024.0:0.0} GB";
         TxtMemGame.Text = $"{allocMb / 1024.0:0.0} GB";
 
         // The first segment of the bar is the memory in use (total less available), the second
@@ -477,7 +477,6 @@ public partial class MainWindow
         // pass the end of the bar.
         double usedPct = Math.Clamp((double)(totalMb - availableMb) / totalMb, 0, 1);
         double gamePct = Math.Clamp((double)allocMb / totalMb, 0, Math.Max(0, 1 - usedPct));
-        double usedEnd = usedPct;
         // Each pair of stops sharing one offset gives a hard edge between colours. Example: total
         // 16384, available 8192, allocation 4096 gives stops at 0.5 and 0.75.
         double freeStart = Math.Min(1.0, usedPct + gamePct);
@@ -491,8 +490,8 @@ public partial class MainWindow
         var gameColor = System.Windows.Media.Color.FromRgb(30, 111, 217);
         var freeColor = System.Windows.Media.Color.FromRgb(223, 231, 241);
         gradient.GradientStops.Add(new System.Windows.Media.GradientStop(usedColor, 0));
-        gradient.GradientStops.Add(new System.Windows.Media.GradientStop(usedColor, usedEnd));
-        gradient.GradientStops.Add(new System.Windows.Media.GradientStop(gameColor, usedEnd));
+        gradient.GradientStops.Add(new System.Windows.Media.GradientStop(usedColor, usedPct));
+        gradient.GradientStops.Add(new System.Windows.Media.GradientStop(gameColor, usedPct));
         gradient.GradientStops.Add(new System.Windows.Media.GradientStop(gameColor, freeStart));
         gradient.GradientStops.Add(new System.Windows.Media.GradientStop(freeColor, freeStart));
         gradient.GradientStops.Add(new System.Windows.Media.GradientStop(freeColor, 1));

@@ -99,11 +99,11 @@ public partial class MainWindow : Window
         var btns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 14, 0, 0) };
         var ok = new Button { Content = "确定", Width = 80, Height = 30, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
-        var no = new Button { Content = "取消", Width = 80, Height = 30, IsCancel = true };
+        var cancel = new Button { Content = "取消", Width = 80, Height = 30, IsCancel = true };
         // Only OK copies the text out. Cancel (IsCancel) or closing the window leaves result null,
         // so the caller can tell a cancel apart from an empty string.
         ok.Click += (_, _) => { result = box.Text; win.DialogResult = true; };
-        btns.Children.Add(ok); btns.Children.Add(no);
+        btns.Children.Add(ok); btns.Children.Add(cancel);
         panel.Children.Add(btns);
         win.Content = panel;
         // Selecting all lets the user replace the initial value by typing straight away.
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             SavesDir = TxtProfileSavesDir.Text.Trim(),
             ModsDir = TxtProfileModsDir.Text.Trim(),
             ScreenshotsDir = TxtProfileScreenshotsDir.Text.Trim(),
-            Isolated = CmbProfileIsolation.SelectedIndex switch { 1 => true, 2 => false, _ => (bool?)null },
+            Isolated = CmbProfileIsolation.SelectedIndex switch { 1 => true, 2 => false, _ => null },
             WindowTitle = TxtProfileWindowTitle.Text.Trim(),
             CustomInfo = TxtProfileCustomInfo.Text.Trim(),
             JavaPath = (CmbProfileJava.SelectedItem as JavaInfo)?.Path ?? "",
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
         BarDownload.Value = 0;
         // Cancelling this token throws OperationCanceledException out of InstallAsync, which is
         // handled below.
-        _cts = new CancellationTokenSource();
+        _installCts = new CancellationTokenSource();
 
         var installer = new VersionInstaller(_settings.DownloadThreads, _settings.DownloadSpeedLimit, _settings.DownloadSource);
         installer.OnLog += AppendLog;
@@ -304,7 +304,7 @@ public partial class MainWindow : Window
 
         try
         {
-            await installer.InstallAsync(TxtMcDir.Text.Trim(), remote, _cts.Token);
+            await installer.InstallAsync(TxtMcDir.Text.Trim(), remote, _installCts.Token);
             // Refresh and select only after a successful install. Cancel and error skip both.
             RefreshVersions();
             SelectVersion(remote.Id);
@@ -324,8 +324,8 @@ public partial class MainWindow : Window
             // here.
             BtnInstall.Content = "下载并安装";
             // Disposed and nulled on every path, so no stale token is left for the next install.
-            _cts?.Dispose();
-            _cts = null;
+            _installCts?.Dispose();
+            _installCts = null;
         }
     }
 

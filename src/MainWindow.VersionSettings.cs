@@ -328,8 +328,8 @@ namespace MCLauncher
                 // installed version only when they are the version's own core loader.
                 var installed = name switch
                 {
-                    "Fabric API" => HasMod("fabric-api"),
-                    "OptiFine" => HasMod("optifine"),
+                    "Fabric API" => ModInstalledText("fabric-api"),
+                    "OptiFine" => ModInstalledText("optifine"),
                     _ when core.Name == name => core.Installed,
                     _ => ""
                 };
@@ -337,7 +337,7 @@ namespace MCLauncher
             }
         }
 
-        private string HasMod(string keyword)
+        private string ModInstalledText(string keyword)
         {
             if (_selected == null) return "";
             var versionRoot = string.IsNullOrWhiteSpace(_selected.Profile.VersionDir)
@@ -548,8 +548,8 @@ namespace MCLauncher
             {
                 var version = _selected.Version;
                 // Working directory priority: an explicit profile VersionDir wins, then the
-                // isolated per-version folder, then the shared game root. This mirrors how HasMod
-                // picks its root, except HasMod ignores isolation.
+                // isolated per-version folder, then the shared game root. This mirrors how ModInstalledText
+                // picks its root, except ModInstalledText ignores isolation.
                 var versionDir = !string.IsNullOrWhiteSpace(options.Profile.VersionDir) ? options.Profile.VersionDir
                     : options.Isolated ? Path.Combine(options.MinecraftDir, "versions", version.Id) : options.MinecraftDir;
                 // Natives always live under the version folder in the game root, even when a

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
     private System.Windows.Threading.DispatcherTimer? _launcherSizeTimer;
     private int _dlLoadingDepth;
     private List<ModVersionItem> _detailVersions = [];
-    private string? _communitySearched;
+    private string? _communitySearchedType;
     private const int PageSize = 20;
     private int _page;
     private long _totalHits;
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     private int _logBlockCount;
     private VersionItem? _pendingDelete;
     private string? _editingVersionId;
-    private CancellationTokenSource? _cts;
+    private CancellationTokenSource? _installCts;
     private List<MinecraftVersion> _versions = [];
     private List<VersionItem> _versionItems = [];
     private List<FolderItem> _folders = [];
