@@ -97,7 +97,7 @@ namespace MCLauncher
 
             _installing = true;
             BtnInstall.IsEnabled = false;
-            OnCloseButton.IsEnabled = false;
+            BtnClose.IsEnabled = false;
 
             try
             {
@@ -108,7 +108,7 @@ namespace MCLauncher
                 {
                     _installing = false;
                     BtnInstall.IsEnabled = true;
-                    OnCloseButton.IsEnabled = true;
+                    BtnClose.IsEnabled = true;
                     return;
                 }
 
@@ -134,7 +134,7 @@ namespace MCLauncher
                 TxtStatus.Text = $"安装失败：{ex.Message}";
                 _installing = false;
                 BtnInstall.IsEnabled = true;
-                OnCloseButton.IsEnabled = true;
+                BtnClose.IsEnabled = true;
             }
         }
     }

@@ -96,7 +96,7 @@ namespace MCLauncher
             {
                 string game = Version.GameVersions.Count == 0
                     ? "未知游戏版本"
-                    : string.Join(", ", System.Linq.Enumerable.Take(Version.GameVersions, 4)) +
+                    : string.Join(", ", Version.GameVersions.Take(4)) +
                       (Version.GameVersions.Count > 4 ? " …" : "");
                 string loader = Version.Loaders.Count == 0 ? "通用" : string.Join(", ", Version.Loaders);
                 return $"{game}   ·   {loader}";
