@@ -29,7 +29,7 @@ static class GitHub
         {
             ["tag_name"] = tag, ["name"] = tag, ["body"] = (string)rel["body"]!, ["published_at"] = (string)rel["published_at"]!,
             ["html_url"] = $"https://github.com/{repo}/releases/tag/{tag}",
-            ["assets"] = new JsonArray(rel["assets"]!.AsArray().Select(a => (JsonNode)new JsonObject
+            ["assets"] = new JsonArray(rel["assets"]!.AsArray().Select(a => new JsonObject
             {
                 ["name"] = (string)a!, ["size"] = Asset(tag).Length, ["content_type"] = "application/octet-stream",
                 ["browser_download_url"] = $"https://github.com/{repo}/releases/download/{tag}/{a}",

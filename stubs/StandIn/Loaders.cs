@@ -41,7 +41,7 @@ static class Loaders
         var p = path[prefix.Length..].Split('/');
         var builds = data["games"]!.AsArray().Any(g => (string)g! == p[0]) ? data["builds"]!.AsArray() : [];
         if (p.Length == 1)
-            return Response.Json(new JsonArray(builds.Select(b => (JsonNode)new JsonObject { ["loader"] = b!.DeepClone() }).ToArray()));
+            return Response.Json(new JsonArray(builds.Select(b => new JsonObject { ["loader"] = b!.DeepClone() }).ToArray()));
         if (p is not [var mc, var v, "profile", "json"] || !builds.Any(b => (string)b!["version"]! == v)) return null;
         return Response.Json(new JsonObject
         {

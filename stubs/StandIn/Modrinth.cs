@@ -39,7 +39,7 @@ static class Modrinth
             {
                 var name = (string)f!;
                 var data = File.ReadAllBytes(Path.Combine(FilesDir, name));
-                return (JsonNode)new JsonObject
+                return new JsonObject
                 {
                     ["hashes"] = new JsonObject { ["sha1"] = Program.Sha1(data), ["sha512"] = Convert.ToHexStringLower(System.Security.Cryptography.SHA512.HashData(data)) },
                     ["url"] = $"https://cdn.modrinth.com/data/{project["id"]}/versions/{v["id"]}/{Uri.EscapeDataString(name)}",
@@ -91,7 +91,7 @@ static class Modrinth
         int offset = int.Parse(q.GetValueOrDefault("offset", "0")), limit = int.Parse(q.GetValueOrDefault("limit", "10"));
         return Response.Json(new JsonObject
         {
-            ["hits"] = new JsonArray(all.Skip(offset).Take(limit).ToArray<JsonNode>()),
+            ["hits"] = new JsonArray(all.Skip(offset).Take(limit).ToArray()),
             ["offset"] = offset, ["limit"] = limit, ["total_hits"] = all.Count,
         });
     }

@@ -103,11 +103,11 @@ static class Mojang
         var ms = new MemoryStream();
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
         {
-            foreach (var (entry, text) in new[] { ("META-INF/MANIFEST.MF", "Manifest-Version: 1.0\r\n\r\n"), ("standin.txt", name + "\n") })
+            foreach (var (entryName, text) in new[] { ("META-INF/MANIFEST.MF", "Manifest-Version: 1.0\r\n\r\n"), ("standin.txt", name + "\n") })
             {
-                var e = zip.CreateEntry(entry);
-                e.LastWriteTime = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
-                using var w = new StreamWriter(e.Open());
+                var entry = zip.CreateEntry(entryName);
+                entry.LastWriteTime = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                using var w = new StreamWriter(entry.Open());
                 w.Write(text);
             }
         }

@@ -16,11 +16,11 @@ public class Installer {
             System.exit(1);
         }
         byte[] json = Installer.class.getResourceAsStream("/version.json").readAllBytes();
-        Matcher id = Pattern.compile("\"id\"\\s*:\\s*\"([^\"]+)\"").matcher(new String(json, StandardCharsets.UTF_8));
-        id.find();
-        Path target = dir.resolve("versions").resolve(id.group(1)).resolve(id.group(1) + ".json");
+        Matcher idMatch = Pattern.compile("\"id\"\\s*:\\s*\"([^\"]+)\"").matcher(new String(json, StandardCharsets.UTF_8));
+        idMatch.find();
+        Path target = dir.resolve("versions").resolve(idMatch.group(1)).resolve(idMatch.group(1) + ".json");
         Files.createDirectories(target.getParent());
         Files.write(target, json);
-        System.out.println("Installed " + id.group(1));
+        System.out.println("Installed " + idMatch.group(1));
     }
 }

@@ -24,7 +24,7 @@ public class LoaderInstallerTests
     {
         var bin = mc.Combine("runtime", "java-runtime-delta", "bin");
         Directory.CreateDirectory(bin);
-        var java = Environment.GetEnvironmentVariable("PATH")!.Split(':').Select(d => Path.Combine(d, "java")).First(File.Exists);
+        var java = Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator).Select(d => Path.Combine(d, "java")).First(File.Exists);
         File.CreateSymbolicLink(Path.Combine(bin, "java.exe"), java);
         File.WriteAllText(mc.Combine("runtime", "java-runtime-delta", "release"), "JAVA_VERSION=\"21.0.4\"\n");
     }
