@@ -548,8 +548,8 @@ namespace MCLauncher
             {
                 var version = _selected.Version;
                 // Working directory priority: an explicit profile VersionDir wins, then the
-                // isolated per-version folder, then the shared game root. This mirrors how ModInstalledText
-                // picks its root, except ModInstalledText ignores isolation.
+                // isolated per-version folder, then the shared game root. This mirrors how
+                // ModInstalledText picks its root, except ModInstalledText ignores isolation.
                 var versionDir = !string.IsNullOrWhiteSpace(options.Profile.VersionDir) ? options.Profile.VersionDir
                     : options.Isolated ? Path.Combine(options.MinecraftDir, "versions", version.Id) : options.MinecraftDir;
                 // Natives always live under the version folder in the game root, even when a
